@@ -1,0 +1,9 @@
+namespace VoiceType.Domain.Models;
+
+/// <summary>
+/// Данные записи аудио
+/// </summary>
+public record AudioData(
+    byte[] WavBytes,
+    TimeSpan Duration
+);

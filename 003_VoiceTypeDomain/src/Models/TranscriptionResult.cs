@@ -1,0 +1,10 @@
+namespace VoiceType.Domain.Models;
+
+/// <summary>
+/// Результат транскрибации
+/// </summary>
+public record TranscriptionResult(
+    string Text,
+    bool Success,
+    string? Error = null
+);
