@@ -10,7 +10,7 @@ public enum AppState
     /// </summary>
     Idle,        // Ожидание
     Recording,   // Запись
-    Uploading,   // Распознавание
-    Inserted,    // Текст вставлен
+    Processing,  // Распознавание
+    Done,        // Текст вставлен
     Error        // Ошибка
 }
