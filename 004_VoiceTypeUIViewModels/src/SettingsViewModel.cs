@@ -47,14 +47,15 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private void RefreshMicrophones()
     {
+        // Taken before Clear, because a bound ComboBox writes -1 back when its items are cleared.
+        var selected = SelectedMicrophoneIndex;
         Microphones.Clear();
         foreach (var (num, name) in _audio.GetAvailableDevices())
             Microphones.Add(new MicrophoneItem(num, name));
 
         // A stored index past the end of the refreshed device list falls back to the first entry;
         // an empty list also gives zero.
-        if (SelectedMicrophoneIndex >= Microphones.Count)
-            SelectedMicrophoneIndex = 0;
+        SelectedMicrophoneIndex = selected >= Microphones.Count ? 0 : selected;
     }
 
     [ObservableProperty] private bool _isCheckingServer;
