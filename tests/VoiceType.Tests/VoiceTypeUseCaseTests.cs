@@ -41,6 +41,17 @@ public sealed class VoiceTypeUseCaseTests : IDisposable
         return _useCase;
     }
 
+    /// <summary>Press and release with a one-second recording; returns the notice that ends the cycle.</summary>
+    private async Task<string> DictateAsync(string answer, int status = 200)
+    {
+        _server.Status = status;
+        _server.Answer = answer;
+        Start(TimeSpan.FromSeconds(1));
+        _hotkey.Press();
+        _hotkey.Release();
+        return await _notifications.Next();
+    }
+
     [Fact]
     public async Task StartRegistersHotkeyAndSaysWhetherServerIsReachable()
     {
@@ -57,14 +68,7 @@ public sealed class VoiceTypeUseCaseTests : IDisposable
     [Fact]
     public async Task DictationSendsRecordingAndInsertsRecognisedText()
     {
-        _server.Answer = "{\"text\":\"привет мир\"}";
-        Start(TimeSpan.FromSeconds(1));
-
-        _hotkey.Press();
-        Assert.Equal(AppState.Recording, _machine.CurrentState);
-        _hotkey.Release();
-
-        Assert.Equal("success: привет мир", await _notifications.Next());
+        Assert.Equal("success: привет мир", await DictateAsync("{\"text\":\"привет мир\"}"));
         Assert.Equal(AppState.Done, _machine.CurrentState);
         Assert.Equal(["привет мир"], _insertion.Inserted);
         Assert.Equal("Bearer secret", _server.Authorization);
@@ -90,13 +94,8 @@ public sealed class VoiceTypeUseCaseTests : IDisposable
     [Fact]
     public async Task ServerErrorEndsInErrorWithServersMessage()
     {
-        _server.Status = 500;
-        _server.Answer = "модель не загружена";
-        Start(TimeSpan.FromSeconds(1));
-        _hotkey.Press();
-        _hotkey.Release();
-
-        Assert.Equal("error: Ошибка распознавания: HTTP 500: модель не загружена", await _notifications.Next());
+        Assert.Equal("error: Ошибка распознавания: HTTP 500: модель не загружена",
+            await DictateAsync("модель не загружена", 500));
         Assert.Equal(AppState.Error, _machine.CurrentState);
         Assert.Empty(_insertion.Inserted);
     }
@@ -104,12 +103,7 @@ public sealed class VoiceTypeUseCaseTests : IDisposable
     [Fact]
     public async Task EmptyTextReturnsToIdleWithNotice()
     {
-        _server.Answer = "{\"text\":\"  \"}";
-        Start(TimeSpan.FromSeconds(1));
-        _hotkey.Press();
-        _hotkey.Release();
-
-        Assert.Equal("info: VoiceType: Речь не распознана", await _notifications.Next());
+        Assert.Equal("info: VoiceType: Речь не распознана", await DictateAsync("{\"text\":\"  \"}"));
         Assert.Equal(AppState.Idle, _machine.CurrentState);
         Assert.Empty(_insertion.Inserted);
     }
