@@ -15,7 +15,7 @@ namespace VoiceType.Infrastructure.TextInsertion;
 public sealed class TextInsertionService : ITextInsertionService
 {
     /// <summary>In Auto mode text up to this length is typed, longer text is pasted.</summary>
-    public const int AutoSendInputMaxLength = 50;
+    private const int AutoSendInputMaxLength = 50;
 
     /// <summary>Time the target window gets to read the clipboard after Ctrl+V before it is restored.</summary>
     private const int PasteSettleMilliseconds = 150;
