@@ -23,6 +23,12 @@ public sealed class NAudioCaptureService : IAudioCaptureService
     private System.Timers.Timer? _durationTimer;
     private DateTime _recordingStartTime;
     /// <summary>
+    /// Completed by RecordingStopped, which NAudio raises only after the capture thread has handed
+    /// over its last buffer; created before the start so a device error that ends capture early is
+    /// not missed.
+    /// </summary>
+    private TaskCompletionSource? _captureStopped;
+    /// <summary>
     /// 16000 samples/s × 2 bytes × 1 channel gives 32000 bytes of audio per second, plus the WAV
     /// header.
     /// </summary>
@@ -90,7 +96,23 @@ public sealed class NAudioCaptureService : IAudioCaptureService
         _waveIn.RecordingStopped += OnRecordingStopped;
 
         // Начинаем запись
-        _waveIn.StartRecording();
+        _captureStopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        try
+        {
+            _waveIn.StartRecording();
+        }
+        catch
+        {
+            // A device that fails to open (busy, unplugged) leaves nothing recording, so the next
+            // press can try again.
+            _waveIn.Dispose();
+            _waveIn = null;
+            _waveWriter.Dispose();
+            _waveWriter = null;
+            _memoryStream.Dispose();
+            _memoryStream = null;
+            throw;
+        }
         _recordingStartTime = DateTime.UtcNow;
 
         // Таймер для обновления длительности записи (каждые 200ms)
@@ -112,13 +134,13 @@ public sealed class NAudioCaptureService : IAudioCaptureService
     /// <summary>
     /// Останавливает запись и возвращает AudioData.
     /// </summary>
-    public Task<AudioData> StopRecordingAsync()
+    public async Task<AudioData> StopRecordingAsync()
     {
         // Stopping when not recording returns empty audio with zero duration instead of throwing.
         if (!IsRecording || _waveIn is null || _waveWriter is null || _memoryStream is null)
         {
             _logger.LogWarning("Попытка остановить запись, но запись не идёт");
-            return Task.FromResult(new AudioData(Array.Empty<byte>(), TimeSpan.Zero));
+            return new AudioData(Array.Empty<byte>(), TimeSpan.Zero);
         }
 
         // Останавливаем таймер
@@ -131,6 +153,10 @@ public sealed class NAudioCaptureService : IAudioCaptureService
 
         // Вычисляем длительность
         var duration = DateTime.UtcNow - _recordingStartTime;
+
+        // StopRecording only signals the capture thread; the buffers still in flight are written
+        // before the writer is closed.
+        await _captureStopped!.Task;
 
         // Закрываем writer — это сохраняет WAV header с правильными размерами
         _waveWriter.Flush();
@@ -149,8 +175,8 @@ public sealed class NAudioCaptureService : IAudioCaptureService
         _waveIn.DataAvailable -= OnDataAvailable;
         _waveIn.RecordingStopped -= OnRecordingStopped;
 
-        // Event handlers are detached before disposal so late buffers are not written into a
-        // disposed writer.
+        // Event handlers are detached before disposal; capture has already ended, so no buffer is
+        // lost here.
         _waveIn.Dispose();
         _waveIn = null;
 
@@ -158,7 +184,7 @@ public sealed class NAudioCaptureService : IAudioCaptureService
             "Запись остановлена. Длительность: {Duration:F1}с, размер: {Size} байт",
             duration.TotalSeconds, wavData.Length);
 
-        return Task.FromResult(new AudioData(wavData, duration));
+        return new AudioData(wavData, duration);
     }
 
     /// <summary>
@@ -191,6 +217,7 @@ public sealed class NAudioCaptureService : IAudioCaptureService
         {
             _logger.LogError(e.Exception, "Ошибка при записи аудио");
         }
+        _captureStopped?.TrySetResult();
     }
 
     /// <summary>
