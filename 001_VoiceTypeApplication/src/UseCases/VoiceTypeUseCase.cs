@@ -25,6 +25,11 @@ public sealed class VoiceTypeUseCase : IDisposable
     private System.Timers.Timer? _autoReturnTimer;
     private System.Timers.Timer? _maxRecordingTimer;
     private CancellationTokenSource? _sttCts;
+    /// <summary>
+    /// Set by whichever of release or the max-recording timer stops the recording first; the state
+    /// stays Recording while the audio drains, so it cannot tell them apart.
+    /// </summary>
+    private int _stopClaimed;
 
     public VoiceTypeUseCase(
         IAudioCaptureService audio,
@@ -83,6 +88,7 @@ public sealed class VoiceTypeUseCase : IDisposable
 
         try
         {
+            _stopClaimed = 0;
             _stateMachine.TransitionTo(AppState.Recording);
             _audio.StartRecording();
             StartMaxRecordingTimer();
@@ -105,9 +111,10 @@ public sealed class VoiceTypeUseCase : IDisposable
     /// </summary>
     private async void OnHotkeyReleased(object? sender, EventArgs e)
     {
-        // The max-recording timer also calls this method, so whichever of release or timeout
-        // arrives second finds the state already past Recording and returns here.
-        if (_stateMachine.CurrentState != AppState.Recording)
+        // The max-recording timer also calls this method, on a pool thread, so whichever of release
+        // or timeout arrives second finds the stop already claimed and returns here.
+        if (_stateMachine.CurrentState != AppState.Recording
+            || Interlocked.Exchange(ref _stopClaimed, 1) == 1)
         {
             _logger.LogDebug("Хоткей отпущен, но состояние не Recording ({State}), игнорирую",
                 _stateMachine.CurrentState);
