@@ -113,7 +113,7 @@ public partial class SettingsViewModel : ObservableObject
         // Skip modifier-only presses
         if (IsModifierKey(key)) return;
 
-        // WPF reports Alt combinations as Key.System, which is skipped above.
+        // The view passes SystemKey for what WPF reports as Key.System (F10, Alt combinations).
         _hotkeyVirtualKey = System.Windows.Input.KeyInterop.VirtualKeyFromKey(key);
         HotkeyDisplayName = VirtualKeyToName(_hotkeyVirtualKey);
         IsCapturingHotkey = false;

@@ -19,7 +19,8 @@ public partial class SettingsWindow : Window
             // While capturing, the key is taken for the hotkey only, so it does not also press the
             // focused button or type into a text box.
             if (!viewModel.IsCapturingHotkey) return;
-            viewModel.OnKeyDownForCapture(e.Key);
+            // F10 and Alt combinations arrive as Key.System with the real key in SystemKey.
+            viewModel.OnKeyDownForCapture(e.Key == Key.System ? e.SystemKey : e.Key);
             e.Handled = true;
         };
     }
