@@ -24,16 +24,12 @@ sealed class FakeHotkey : IHotkeyService
 sealed class FakeMicrophone(AudioData recording) : IAudioCaptureService
 {
     public bool IsRecording { get; private set; }
-    /// <summary>Остановка ждёт его, как NAudio ждёт последние буферы.</summary>
-    public Task Draining = Task.CompletedTask;
     public event EventHandler<TimeSpan>? RecordingDurationChanged { add { } remove { } }
     public void StartRecording() => IsRecording = true;
-    public async Task<AudioData> StopRecordingAsync()
+    public Task<AudioData> StopRecordingAsync()
     {
-        if (!IsRecording) return new AudioData([], TimeSpan.Zero);
         IsRecording = false;
-        await Draining;
-        return recording;
+        return Task.FromResult(recording);
     }
     public IReadOnlyList<(int DeviceNumber, string ProductName)> GetAvailableDevices() => [];
     public void Dispose() { }

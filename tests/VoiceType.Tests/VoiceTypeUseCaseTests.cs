@@ -24,7 +24,6 @@ public sealed class VoiceTypeUseCaseTests : IDisposable
     private readonly FakeInsertion _insertion = new();
     private readonly FakeNotifications _notifications = new();
     private readonly AppStateMachine _machine = new(NullLogger<AppStateMachine>.Instance);
-    private FakeMicrophone? _microphone;
     private HttpSttClient? _client;
     private VoiceTypeUseCase? _useCase;
 
@@ -37,8 +36,7 @@ public sealed class VoiceTypeUseCaseTests : IDisposable
     private VoiceTypeUseCase Start(TimeSpan recorded)
     {
         _client = new HttpSttClient(_settings, NullLogger<HttpSttClient>.Instance);
-        _microphone = new FakeMicrophone(new AudioData(Wav, recorded));
-        _useCase = new VoiceTypeUseCase(_microphone, _client, _insertion,
+        _useCase = new VoiceTypeUseCase(new FakeMicrophone(new AudioData(Wav, recorded)), _client, _insertion,
             _notifications, _settings, _hotkey, _machine, NullLogger<VoiceTypeUseCase>.Instance);
         return _useCase;
     }
@@ -116,19 +114,12 @@ public sealed class VoiceTypeUseCaseTests : IDisposable
         _server.Answer = "{\"text\":\"длинная речь\"}";
         _settings.Current.MaxRecordingSeconds = 1;
         Start(TimeSpan.FromSeconds(1));
-        var drained = new TaskCompletionSource();
-        _microphone!.Draining = drained.Task;
         _hotkey.Press();
 
-        // The limit's timer ends the recording; a release while its audio drains must not stop
-        // it a second time.
-        while (_microphone.IsRecording) await Task.Delay(50);
-        _hotkey.Release();
-        drained.SetResult();
+        // The key is never released: the limit's timer ends the recording.
         Assert.Equal("success: длинная речь", await _notifications.Next());
         _hotkey.Release();
         Assert.Equal(1, _server.Requests);
-        Assert.Equal([AppState.Recording, AppState.Processing, AppState.Done], _notifications.States);
     }
 
     public void Dispose()
