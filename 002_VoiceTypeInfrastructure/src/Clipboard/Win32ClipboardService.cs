@@ -7,7 +7,7 @@ using VoiceType.Domain.Interfaces;
 namespace VoiceType.Infrastructure.Clipboard;
 
 /// <summary>
-/// Сервис работы с буфером обмена через WpfClipboard.
+/// Сервис работы с буфером обмена через System.Windows.Clipboard (WPF).
 /// </summary>
 public sealed class Win32ClipboardService : IClipboardService
 {
