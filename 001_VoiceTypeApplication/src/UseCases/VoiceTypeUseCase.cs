@@ -64,7 +64,7 @@ public sealed class VoiceTypeUseCase : IDisposable
         // is down; a failed check only notifies and never throws.
         _hotkey.Register(_settings.Current.HotkeyVirtualKey);
 
-        var serverOk = await _stt.CheckHealthAsync(default);
+        var serverOk = await _stt.CheckHealthAsync();
         if (serverOk)
         {
             _notification.ShowInfo("VoiceType", "STT-сервер доступен. Готов к работе.");

@@ -64,7 +64,7 @@ public sealed class NAudioCaptureService : IAudioCaptureService
         // Проверяем что выбранное устройство существует
         if (WaveInEvent.DeviceCount == 0)
         {
-            throw new System.InvalidOperationException("Микрофоны не найдены в системе");
+            throw new InvalidOperationException("Микрофоны не найдены в системе");
         }
 
         // An out-of-range saved device number falls back to device 0 rather than failing, as
